@@ -22,8 +22,9 @@ namespace WebcamControl
             Control c = Control.FromHandle(hWnd);
             if (c == null) return false;
             c.Refresh();
+            Rectangle r = c.RectangleToScreen(c.ClientRectangle);
             using (Graphics g = Graphics.FromHdc(hdc))
-                g.CopyFromScreen(c.Bounds.Location, Point.Empty, c.Bounds.Size);
+                g.CopyFromScreen(r.Location, Point.Empty, r.Size);
             return true;
         }
 
