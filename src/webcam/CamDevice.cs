@@ -29,7 +29,7 @@ namespace WebcamControl
                 Guid bagId = typeof(IPropertyBag).GUID;
                 d.moniker.BindToStorage(null, null, ref bagId, out bagObj);
                 IPropertyBag bag = (IPropertyBag)bagObj;
-                d.Name = ReadString(bag, "FriendlyName") ?? "Camera " + (list.Count + 1);
+                d.Name = ReadString(bag, "FriendlyName");
                 d.Key = ReadString(bag, "DevicePath") ?? d.Name;
                 list.Add(d);
                 one[0] = null;
