@@ -3,7 +3,6 @@ using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 using System.Windows.Forms;
 
 namespace WebcamControl
@@ -54,7 +53,7 @@ namespace WebcamControl
             Size = new Size(1200, 780);
             MinimumSize = new Size(980, 620);
             if (!string.IsNullOrEmpty(screenshotPath)) ShowInTaskbar = false;
-            try { Icon = Icon.ExtractAssociatedIcon(System.Windows.Forms.Application.ExecutablePath); } catch { }
+            try { Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { }
 
             BuildUi();
             Load += delegate { LoadSettings(); RefreshDevices(true); };
@@ -172,7 +171,7 @@ namespace WebcamControl
             Button shareBtn = new Button();
             shareBtn.Text = "Share";
             shareBtn.FlatStyle = FlatStyle.Flat; shareBtn.FlatAppearance.BorderSize = 0;
-            shareBtn.BackColor = Brand.Teal; shareBtn.ForeColor = System.Drawing.Color.White;
+            shareBtn.BackColor = Brand.Teal; shareBtn.ForeColor = Color.White;
             shareBtn.Font = visitBtn.Font;
             shareBtn.Cursor = Cursors.Hand; shareBtn.Size = new Size(70, 32);
             shareBtn.Anchor = AnchorStyles.Top | AnchorStyles.Right;
@@ -181,8 +180,8 @@ namespace WebcamControl
             Button aboutBtn = new Button();
             aboutBtn.Text = "?";
             aboutBtn.FlatStyle = FlatStyle.Flat; aboutBtn.FlatAppearance.BorderSize = 0;
-            aboutBtn.BackColor = System.Drawing.Color.FromArgb(40, 56, 76);
-            aboutBtn.ForeColor = System.Drawing.Color.White;
+            aboutBtn.BackColor = Color.FromArgb(40, 56, 76);
+            aboutBtn.ForeColor = Color.White;
             aboutBtn.Font = visitBtn.Font;
             aboutBtn.Cursor = Cursors.Hand;
             aboutBtn.Size = new Size(32, 32);
@@ -199,7 +198,7 @@ namespace WebcamControl
             StatusStrip status = new StatusStrip();
             statusLabel = new ToolStripStatusLabel("Ready");
             statusLabel.Spring = true;
-            statusLabel.TextAlign = System.Drawing.ContentAlignment.MiddleLeft;
+            statusLabel.TextAlign = ContentAlignment.MiddleLeft;
             status.Items.Add(statusLabel);
             ToolStripStatusLabel link = new ToolStripStatusLabel("QuaroDex Webcam Control v1.0  -  quarodex.example");
             link.IsLink = true; link.LinkColor = Brand.Teal; link.ActiveLinkColor = Brand.Orange; link.VisitedLinkColor = Brand.Teal;
@@ -214,13 +213,13 @@ namespace WebcamControl
 
             previewPanel = new Panel();
             previewPanel.Dock = DockStyle.Fill;
-            previewPanel.BackColor = System.Drawing.Color.Black;
+            previewPanel.BackColor = Color.Black;
             previewMsg = new Label();
             previewMsg.Dock = DockStyle.Fill;
             previewMsg.TextAlign = ContentAlignment.MiddleCenter;
-            previewMsg.ForeColor = System.Drawing.Color.Gainsboro;
+            previewMsg.ForeColor = Color.Gainsboro;
             previewMsg.Text = "No camera selected";
-            previewMsg.BackColor = System.Drawing.Color.Black;
+            previewMsg.BackColor = Color.Black;
             previewMsg.Cursor = Cursors.Hand;
             previewMsg.Click += delegate { if (filter != null && previewCheck.Checked) RebuildPreview(); };
             previewPanel.Controls.Add(previewMsg);
@@ -241,7 +240,7 @@ namespace WebcamControl
             split.Panel2.Controls.Add(rightPanel);
 
             Controls.Add(split);
-            Controls.Add(profileCombo.Parent);
+            Controls.Add(top2);
             Controls.Add(top);
             Controls.Add(banner);
             Controls.Add(status);
