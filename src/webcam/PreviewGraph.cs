@@ -178,13 +178,12 @@ namespace WebcamControl
                 filter, null, null);
             if (hr < 0) throw new COMException("RenderStream failed: " + Native.HrText(hr), hr);
 
-            control = (IMediaControl)(object)graph;
-            window = (IVideoWindow)(object)graph;
+            control = (IMediaControl)graph;
+            window = (IVideoWindow)graph;
 
-            IVideoWindow vw = window;
-            vw.put_Owner(host.Handle);
-            vw.put_WindowStyle(WS_CHILD | WS_CLIPSIBLINGS | WS_CLIPCHILDREN);
-            vw.put_MessageDrain(host.Handle);
+            window.put_Owner(host.Handle);
+            window.put_WindowStyle(WS_CHILD | WS_CLIPSIBLINGS | WS_CLIPCHILDREN);
+            window.put_MessageDrain(host.Handle);
 
             FormatInfo fi = CurrentFormat();
             if (fi != null) { VideoW = fi.Width; VideoH = fi.Height; }
@@ -192,7 +191,7 @@ namespace WebcamControl
 
             hr = control.Run();
             if (hr < 0) throw new COMException("Run failed: " + Native.HrText(hr), hr);
-            vw.put_Visible(OATrue);
+            window.put_Visible(OATrue);
             Running = true;
         }
 
@@ -212,7 +211,6 @@ namespace WebcamControl
         public void Fit()
         {
             if (window == null) return;
-            IVideoWindow vw = window;
             int hostW = host.ClientSize.Width, hostH = host.ClientSize.Height;
             if (hostW < 2 || hostH < 2) return;
 
@@ -233,7 +231,7 @@ namespace WebcamControl
                     top = (hostH - h) / 2;
                 }
             }
-            vw.SetWindowPosition(left, top, w, h);
+            window.SetWindowPosition(left, top, w, h);
         }
 
         public void Dispose()
