@@ -22,7 +22,7 @@ namespace WebcamControl
 
         public PropRow(MainForm f, PropDef d) { owner = f; Def = d; }
 
-        public bool AutoCapable { get { return (Caps & 1) != 0; } }
+        public bool AutoCapable { get { return (Caps & Flags_Auto) != 0; } }
 
         public int Snap(int v)
         {
@@ -73,8 +73,7 @@ namespace WebcamControl
             Num.ValueChanged += delegate
             {
                 if (updating) return;
-                int v = Snap((int)Num.Value);
-                SetFromUi(v);
+                SetFromUi(Snap((int)Num.Value));
             };
 
             Label range = new Label();
